@@ -59,10 +59,10 @@ namespace Editor
             set
             {
                 _saved = value;
-                // "Editing" label: a real path shows only its file name after the last backslash;
-                // an untitled name such as "new2.txt" shows as "<new2>". Filename must contain a
-                // dot whenever FileExists is false, or Substring throws.
-                this.labelEditing.Text = "Editing " + (FileExists ? Filename.Substring(Filename.LastIndexOf("\\") + 1) : "<" + Filename.Substring(0, Filename.LastIndexOf(".")) + ">");
+                // "Editing" label: a real path shows only its file name; an untitled name such as
+                // "new2.txt" shows as "<new2>". Filename must contain a dot whenever FileExists is
+                // false, or Substring throws.
+                this.labelEditing.Text = "Editing " + (FileExists ? Path.GetFileName(Filename) : "<" + Filename.Substring(0, Filename.LastIndexOf(".")) + ">");
                 if (value) this.labelEditing.ForeColor = Color.Black;
                 else
                 {
@@ -76,9 +76,9 @@ namespace Editor
         {
             get
             {
-                // A path counts as on disk only if it contains a drive colon, as in "C:\a.txt".
-                // The untitled names built in NewFile never contain one.
-                return this.Filename.Contains(":");
+                // A path counts as on disk only if it is rooted, as "C:\a.txt" or "/tmp/a.txt" are.
+                // The untitled names built in NewFile never are.
+                return Path.IsPathRooted(this.Filename);
             }
         }
 
