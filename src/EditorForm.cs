@@ -97,7 +97,8 @@ namespace Editor
 
         private void NewFile()
         {
-            // PromptDYWTS returns true only on Cancel, which aborts the operation.
+            // PromptDYWTS returns true when the file was not saved and the user did not discard it,
+            // which aborts the operation.
             if (PromptDYWTS()) return;
             // The document number only advances when there was text to discard, so repeated New on
             // an empty document keeps the same name.
@@ -647,8 +648,8 @@ namespace Editor
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            // Cancel in the save prompt keeps the form open. Choosing Yes closes the form even if
-            // the save was then cancelled or failed.
+            // Cancel in the save prompt keeps the form open, as does Yes when the save is then
+            // cancelled or fails.
             if (PromptDYWTS()) e.Cancel = true;
             base.OnClosing(e);
         }
@@ -676,7 +677,7 @@ namespace Editor
                         break;
                     // Find next
                     case Keys.F:
-                        tbSearch.Text = textBox.SelectedText;
+                        if (textBox.SelectedText != "") tbSearch.Text = textBox.SelectedText;
                         FindNext();
                         break;
                     // Controls
@@ -791,12 +792,13 @@ namespace Editor
         private bool PromptDYWTS()
         {
             if (this.Saved) return false;
-            // Only Cancel returns true. Yes saves and continues, and No discards the changes.
+            // Cancel returns true, and so does Yes when the save is cancelled or fails. No discards
+            // the changes.
             switch (MessageBox.Show((IWin32Window)this, "Do you want to save your current file?", "Editor", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation))
             {
                 case DialogResult.Yes:
                     SaveFile();
-                    return false;
+                    return !this.Saved;
                 case DialogResult.Cancel:
                     return true;
             }
@@ -849,13 +851,12 @@ namespace Editor
         {
             int c = 0;
             int i = 0;
-            while (true)
+            while (str.Length > 0)
             {
                 i = target.IndexOf(str, i);
                 if (i == -1) break;
                 // Scanning resumes after the whole match, so occurrences are counted without
-                // overlap. An empty search string would never advance i, but both callers reject
-                // an empty search box first.
+                // overlap. An empty search string, such as a search box holding only \r, counts 0.
                 i += str.Length;
                 c++;
             }

@@ -146,7 +146,7 @@ public class EditorFormTests : IDisposable
     }
 
     [Fact]
-    public void ModifiedMark_ShownOnEdit_CancelInPromptKeepsText_ClearedOnReturnToSavedText()
+    public void ModifiedMark_ShownOnEdit_CancelInPromptOrInSaveAsAfterYesKeepsText_ClearedOnReturnToSavedText()
     {
         Start(Write("a.txt", "abc"));
         Box.AppendText("d");
@@ -158,6 +158,12 @@ public class EditorFormTests : IDisposable
         Box.Text = "abc";
         Assert.Equal("Editing a.txt", Editing);
         Assert.Equal(System.Drawing.Color.Black, Field<Label>("labelEditing").ForeColor);
+        Click("buttNew");
+        Box.Text = "x";
+        answers.Enqueue(d => d.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+        Key(Keys.Control | Keys.N);
+        Assert.Equal(3, dialogs.Count);
+        Assert.Equal("x", Box.Text);
     }
 
     [Fact]
@@ -187,7 +193,7 @@ public class EditorFormTests : IDisposable
     }
 
     [Fact]
-    public void ReplaceAll_Plain_CountsWithoutOverlap()
+    public void ReplaceAll_Plain_CountsWithoutOverlap_SearchEmptiedByEscapesIsNotFound()
     {
         Start(Write("a.txt", "aaaa"));
         Search("aa", false);
@@ -195,6 +201,9 @@ public class EditorFormTests : IDisposable
         Click("buttRpl");
         Assert.Equal("bb", Box.Text);
         Assert.Equal("Replaced 2 occurances.", Status);
+        Search("\\r", false);
+        Click("buttRpl");
+        Assert.Equal("Search string not found", Status);
     }
 
     [Fact]
