@@ -243,7 +243,7 @@ namespace Editor
             this.buttRpl.TabIndex = 0;
             this.buttRpl.Text = "Replace All";
             this.buttRpl.UseVisualStyleBackColor = true;
-            this.buttRpl.Click += new System.EventHandler(this.button1_Click);
+            this.buttRpl.Click += new System.EventHandler(this.buttRpl_Click);
             // 
             // buttFind
             // 
@@ -254,7 +254,7 @@ namespace Editor
             this.buttFind.TabIndex = 2;
             this.buttFind.Text = "Find Next";
             this.buttFind.UseVisualStyleBackColor = true;
-            this.buttFind.Click += new System.EventHandler(this.button3_Click);
+            this.buttFind.Click += new System.EventHandler(this.buttFind_Click);
             // 
             // cbRegex
             // 
@@ -354,7 +354,7 @@ namespace Editor
             this.buttNew.TabIndex = 12;
             this.buttNew.Text = "New";
             this.buttNew.UseVisualStyleBackColor = true;
-            this.buttNew.Click += new System.EventHandler(this.button1_Click_1);
+            this.buttNew.Click += new System.EventHandler(this.buttNew_Click);
             // 
             // buttLoad
             // 
@@ -456,7 +456,7 @@ namespace Editor
             this.cbWordWrap.TabIndex = 19;
             this.cbWordWrap.Text = "Word Wrap";
             this.cbWordWrap.UseVisualStyleBackColor = true;
-            this.cbWordWrap.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.cbWordWrap.CheckedChanged += new System.EventHandler(this.cbWordWrap_CheckedChanged);
             // 
             // EditorForm
             // 
@@ -623,9 +623,9 @@ namespace Editor
             this.textBox.HideSelection = false;
             this.textBox.ShortcutsEnabled = true;
             this.textBox.AllowDrop = true;
-            this.textBox.DragDrop += new DragEventHandler(DDEvent);
-            this.textBox.DragEnter += new DragEventHandler(DDEnter);
-            this.textBox.TextChanged += new EventHandler(tbContents_TextChanged);
+            this.textBox.DragDrop += new DragEventHandler(textBox_DragDrop);
+            this.textBox.DragEnter += new DragEventHandler(textBox_DragEnter);
+            this.textBox.TextChanged += new EventHandler(textBox_TextChanged);
             Shown += new EventHandler(EditorForm_Shown);
             this.KeyDown += new KeyEventHandler(EditorForm_KeyDown);
             this.KeyPreview = true;
@@ -636,10 +636,10 @@ namespace Editor
             textBox.Focus();
         }
 
-        void DDEnter(object sender, DragEventArgs e)
+        void textBox_DragEnter(object sender, DragEventArgs e)
         { if (e.Data.GetDataPresent(DataFormats.FileDrop, false)) e.Effect = DragDropEffects.All; }
 
-        void DDEvent(object sender, DragEventArgs e)
+        void textBox_DragDrop(object sender, DragEventArgs e)
         {
             // Only the first of several dropped files is opened.
             String filename = ((string[])e.Data.GetData(DataFormats.FileDrop))[0];
@@ -741,24 +741,24 @@ namespace Editor
         }
 
 
-        void tbContents_TextChanged(object sender, EventArgs e)
+        void textBox_TextChanged(object sender, EventArgs e)
         {
             // Hash equality means that undoing back to the loaded text clears the modified mark. A
             // hash collision would wrongly show an edited document as saved.
             Saved = ContentText.GetHashCode() == OrigTextHash;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttRpl_Click(object sender, EventArgs e)
         {
             ReplaceAll(tbSearch.Text, tbReplace.Text);
         }
 
-        private void button3_Click(object sender, EventArgs e)//find
+        private void buttFind_Click(object sender, EventArgs e)
         {
             FindNext();
         }
 
-        private void button1_Click_1(object sender, EventArgs e)//new
+        private void buttNew_Click(object sender, EventArgs e)
         {
             NewFile();
         }
@@ -783,7 +783,7 @@ namespace Editor
             this.panelRgxOpts.Enabled = this.cbRegex.Checked;
         }
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void cbWordWrap_CheckedChanged(object sender, EventArgs e)
         {
             this.textBox.WordWrap = this.cbWordWrap.Checked;
             this.textBox.Focus();

@@ -106,7 +106,7 @@ public class EditorFormTests : IDisposable
     {
         Start(null);
         string path = Write("b.txt", "a\nb\0c\r\n");
-        Call("DDEvent", null, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.All, DragDropEffects.All));
+        Call("textBox_DragDrop", null, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.All, DragDropEffects.All));
         Assert.Equal("a\r\nbc\r\n", Box.Text);
         Assert.Equal("Loaded " + path, Status);
         Assert.Equal("Editing b.txt", Editing);
