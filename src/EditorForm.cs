@@ -148,7 +148,7 @@ namespace Editor
             catch (Exception ex)
             {
                 Status = "Failed to open file";
-                MessageBox.Show((IWin32Window)this, "Failed to open file: " + ex.Message, "Load", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(this, "Failed to open file: " + ex.Message, "Load", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
             }
             finally
@@ -178,7 +178,7 @@ namespace Editor
             catch (Exception ex)
             {
                 Status = "Failed to save file";
-                MessageBox.Show((IWin32Window)this, "Failed to save file: " + ex.Message, "Save", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(this, "Failed to save file: " + ex.Message, "Save", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 // On a write failure the user is offered Save As. If that save fails too, this
                 // method runs again, so the user can retry or cancel the dialog.
                 SaveAs();
@@ -550,7 +550,7 @@ namespace Editor
                     Status = "Replaced " + c + " occurance" + (c != 1 ? "s" : "") +".";
                 }
             }
-            catch (Exception ex) { MessageBox.Show((IWin32Window)this, "There was an error while searching: " + ex.Message + (cbRegex.Checked ? "\r\n\r\nMake sure your regex syntax is correct." : ""), "Search", MessageBoxButtons.OK, MessageBoxIcon.Hand); }
+            catch (Exception ex) { MessageBox.Show(this, "There was an error while searching: " + ex.Message + (cbRegex.Checked ? "\r\n\r\nMake sure your regex syntax is correct." : ""), "Search", MessageBoxButtons.OK, MessageBoxIcon.Hand); }
         }
 
         private bool FindNext()
@@ -608,7 +608,7 @@ namespace Editor
                 return true;
             } catch (Exception ex)
             {
-                MessageBox.Show((IWin32Window)this, "There was an error while searching: " + ex.Message + (cbRegex.Checked ? "\r\n\r\nMake sure your regex syntax is correct." : ""), "Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(this, "There was an error while searching: " + ex.Message + (cbRegex.Checked ? "\r\n\r\nMake sure your regex syntax is correct." : ""), "Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return false;
             }
         }
@@ -794,7 +794,7 @@ namespace Editor
             if (this.Saved) return false;
             // Cancel returns true, and so does Yes when the save is cancelled or fails. No discards
             // the changes.
-            switch (MessageBox.Show((IWin32Window)this, "Do you want to save your current file?", "Editor", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation))
+            switch (MessageBox.Show(this, "Do you want to save your current file?", "Editor", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation))
             {
                 case DialogResult.Yes:
                     SaveFile();
@@ -809,7 +809,7 @@ namespace Editor
         {
             ScrollToTop();
             Status = "Search string not found";
-            MessageBox.Show((IWin32Window)this, "The search string was not found.", "Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            MessageBox.Show(this, "The search string was not found.", "Search", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
 
         void ScrollToTop()
@@ -823,10 +823,9 @@ namespace Editor
         static string ParseUnicode(string text)
         {
             MatchCollection matches = Regex.Matches(text, @"\\u[0-9A-Fa-f]{4}");
-            string str = text;
             foreach (Match m in matches)
-                str = str.Replace(m.Value, ((char)uint.Parse(m.Value.Substring(2), NumberStyles.HexNumber)).ToString());
-            return str;
+                text = text.Replace(m.Value, ((char)uint.Parse(m.Value.Substring(2), NumberStyles.HexNumber)).ToString());
+            return text;
         }
 
         /// <summary>
@@ -835,13 +834,12 @@ namespace Editor
         /// </summary>
         static string ParseEscape(string str)
         {
-            String s = str;
-            s = s.Replace("\\t", "\t");
-            s = s.Replace("\\n", "\r\n");
-            s = s.Replace("\\r", "");
-            s = s.Replace("\\0", "\0");
-            s = s.Replace("\\b", "\b");
-            return ParseUnicode(s);
+            str = str.Replace("\\t", "\t");
+            str = str.Replace("\\n", "\r\n");
+            str = str.Replace("\\r", "");
+            str = str.Replace("\\0", "\0");
+            str = str.Replace("\\b", "\b");
+            return ParseUnicode(str);
         }
 
         static string FixNewlines(string str)
